@@ -155,7 +155,7 @@ public class UploadAliyunBuilder
                         tCloudPath = cloudpath.Replace("/1k/",  "/startJPG/").Replace("/2k/", "/startJPG/");
                     }
                     PutObjectResult putAPI;
-                    using (var fs = File.Open(files[i].FullName, FileMode.Open))
+                    using (var fs = File.OpenRead(files[i].FullName))
                     {
                         var putObjectRequest = new PutObjectRequest(uploadBucket, tCloudPath+files[i].Name, fs);
                         putAPI = client.PutObject(putObjectRequest);
@@ -182,7 +182,7 @@ public class UploadAliyunBuilder
         }
         catch (Exception e)
         {
-            // Exceptions from File.Open or PutObject both land here. Earlier uploads are not
+            // Exceptions from File.OpenRead or PutObject both land here. Earlier uploads are not
             // rolled back.
             status.msg = "uploadfail -3";
             status.state = "error";
@@ -245,7 +245,7 @@ public class UploadAliyunBuilder
                // files are skipped, not reported.
                if (files[i].Name.Contains("_preview"))
                {
-                   using (var fs = File.Open(files[i].FullName, FileMode.Open))
+                   using (var fs = File.OpenRead(files[i].FullName))
                    {
                        var putObjectRequest = new PutObjectRequest(uploadBucket, cloudpath + fileName + "/" + fileName + "_preview" + fileType, fs);
                        putAPI = client.PutObject(putObjectRequest);
@@ -268,7 +268,7 @@ public class UploadAliyunBuilder
                }
                 else if ((fileType.Contains("jpg")&& files[i].Name.Contains("_Diffuse")) || (fileType.Contains("fbx")))
                 {
-                    using (var fs = File.Open(files[i].FullName, FileMode.Open))
+                    using (var fs = File.OpenRead(files[i].FullName))
                     {
                         // The diffuse jpg and the fbx share one key stem and differ only by
                         // extension, e.g. cloudpath "a/b/" and fileName "m1" give "a/b/m1/m1.jpg"
@@ -369,9 +369,9 @@ public class UploadAliyunBuilder
             return false;
         }
 
-        // A short pause after the file appears before it is opened. FileMode.Open with the default
-        // share mode can still fail if another process holds the file, and that failure is counted
-        // as a retry.
+        // A short pause after the file appears before it is opened. It is opened for reading only,
+        // which can still fail if another process holds the file for writing, and that failure is
+        // counted as a retry.
         System.Threading.Thread.Sleep(200);
         bool uploadSuccess = false;
         int tryTimes = 0;
@@ -383,7 +383,7 @@ public class UploadAliyunBuilder
             try
             {
                 PutObjectResult putAPI;
-                using (var fs = File.Open(filePath, FileMode.Open))
+                using (var fs = File.OpenRead(filePath))
                 {
                     var putObjectRequest = new PutObjectRequest(uploadBucket, cloudpath, fs);
                     putAPI = client.PutObject(putObjectRequest);

@@ -152,7 +152,7 @@ namespace UploadHelper
                             realCloudPath = cloudpath.Replace("/1k/", "/startJPG/").Replace("/2k/", "/startJPG/");
                         }
                         PutObjectResult result = null;
-                        using (var fs = File.Open(files[i].FullName, FileMode.Open))
+                        using (var fs = File.OpenRead(files[i].FullName))
                         {
                             var putRequest = new PutObjectRequest(uploadBucket, realCloudPath + files[i].Name, fs);
                             result = client.PutObject(putRequest);
@@ -239,7 +239,7 @@ namespace UploadHelper
                     // with "_preview" added before it.
                     if (files[i].Name.Contains("_preview"))
                     {
-                        using (var fs = File.Open(files[i].FullName, FileMode.Open))
+                        using (var fs = File.OpenRead(files[i].FullName))
                         {
                             var putRequest = new PutObjectRequest(uploadBucket, cloudpath + fileName + "/"+ fileName+"_preview"+ fileExt, fs);
                             result = client.PutObject(putRequest);
@@ -259,7 +259,7 @@ namespace UploadHelper
                         }
                     }else if(fileExt.Contains(".jpg") || fileExt.Contains(".fbx") || fileExt.Contains(".obj") || fileExt.Contains(".mtl"))
                     {
-                        using (var fs = File.Open(files[i].FullName, FileMode.Open))
+                        using (var fs = File.OpenRead(files[i].FullName))
                         {
                             var putRequest = new PutObjectRequest(uploadBucket, cloudpath + fileName + "/" + fileName + fileExt, fs);
                             result = client.PutObject(putRequest);
@@ -355,8 +355,8 @@ namespace UploadHelper
                 }
                 return false;
             }
-            // Gives the writer a moment to finish before the file is opened; File.Open uses the
-            // default sharing, so the open fails while another process still holds the file for
+            // Gives the writer a moment to finish before the file is opened; it is opened for
+            // reading only, so the open fails while another process still holds the file for
             // writing.
             Thread.Sleep(200);
             bool succ = false;
@@ -371,7 +371,7 @@ namespace UploadHelper
                     PutObjectResult result;
                     // The stream is reopened on each attempt, so a retry re-sends the whole file
                     // from the start.
-                    using (var fs = File.Open(filePath, FileMode.Open))
+                    using (var fs = File.OpenRead(filePath))
                     {
                         var putRequest = new PutObjectRequest(uploadBucket, cloudpath, fs);
                         result = client.PutObject(putRequest);

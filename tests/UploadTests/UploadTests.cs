@@ -16,11 +16,13 @@ public class UploadTests : IDisposable
     readonly string work = Directory.CreateTempSubdirectory("upload-tests").FullName;
     readonly int port = FreePort();
     Process server;
+    readonly List<FileStream> held = new List<FileStream>();
 
     string Root => Path.Combine(work, "root");
 
     public void Dispose()
     {
+        held.ForEach(f => f.Dispose());
         server?.Kill(true);
         server?.WaitForExit();
         Directory.Delete(work, true);
@@ -85,6 +87,10 @@ public class UploadTests : IDisposable
         return Path.Combine(work, files[0]);
     }
 
+    /// <summary>Holds every input file open for reading, as another reader may while a program runs.</summary>
+    void HoldInputs() =>
+        held.AddRange(Directory.GetFiles(Path.Combine(work, "in"), "*", SearchOption.AllDirectories).Select(File.OpenRead));
+
     static string StatusJson(string state, string msg = "") =>
         "{\"name\":\"n1\",\"taskType\":\"t1\",\"state\":\"" + state + "\",\"msg\":\"" + msg + "\"}";
 
@@ -114,7 +120,9 @@ public class UploadTests : IDisposable
     {
         StartServer("bkt", "melberel", "4d-tjw");
         string status = StatusFile();
-        Run(program, Write("in/a.zip"), "models/a.zip", status, "0", bucketArg);
+        string file = Write("in/a.zip");
+        HoldInputs();
+        Run(program, file, "models/a.zip", status, "0", bucketArg);
         Assert.Equal(new Dictionary<string, string> { [bucket + ":models/a.zip"] = "a.zip" }, Stored());
         Assert.Equal(StatusJson("done"), File.ReadAllText(status));
     }
@@ -139,6 +147,7 @@ public class UploadTests : IDisposable
         StartServer("bkt", "melberel", "4d-tjw");
         string status = StatusFile();
         Write("in/m/a.jpg", "in/m/b_start.jpg", "in/m/c.png");
+        HoldInputs();
         Run(program, Path.Combine(work, "in/m"), "p/1k/", status, "1", bucketArg);
         Assert.Equal(new Dictionary<string, string>
         {
@@ -154,6 +163,7 @@ public class UploadTests : IDisposable
         StartServer("bkt");
         string status = StatusFile();
         Write("in/F/a_preview.png", "in/F/b.jpg", "in/F/c.fbx", "in/F/d.obj", "in/F/e.mtl", "in/F/f.txt");
+        HoldInputs();
         Run("UploadHelper", Path.Combine(work, "in/F/"), "p/", status, "2", "bkt");
         Assert.Equal(new Dictionary<string, string>
         {
@@ -172,6 +182,7 @@ public class UploadTests : IDisposable
         StartServer("melberel", "4d-tjw");
         string status = StatusFile();
         Write("in/G/a_preview.jpg", "in/G/b_Diffuse.jpg", "in/G/c.jpg", "in/G/d.fbx", "in/G/e.obj");
+        HoldInputs();
         Run("UploadAliyunBuilder", Path.Combine(work, "in/G"), "p/", status, "2");
         Assert.Equal(new Dictionary<string, string>
         {
