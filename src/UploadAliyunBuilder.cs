@@ -46,23 +46,19 @@ public class UploadAliyunBuilder
         // file.
         if (uploadType == "1")
         {
-            var uploadAliyunBuilder = new UploadAliyunBuilder();
-            uploadAliyunBuilder.UploadMultipart(folderPath, cloudPath, "melberel", statusPath);
+            new UploadAliyunBuilder().UploadMultipart(folderPath, cloudPath, "melberel", statusPath);
         }
         else if (uploadType == "2")
         {
-            var uploadAliyunBuilder = new UploadAliyunBuilder();
-            uploadAliyunBuilder.UploadMultipart(folderPath, cloudPath, "4d-tjw", statusPath, folder);
+            new UploadAliyunBuilder().UploadMultipart(folderPath, cloudPath, "4d-tjw", statusPath, folder);
         }
         else if (uploadType == "0")
         {
-            var uploadAliyunBuilder = new UploadAliyunBuilder();
-            uploadAliyunBuilder.UploadSingle(folderPath, cloudPath, "melberel", statusPath);
+            new UploadAliyunBuilder().UploadSingle(folderPath, cloudPath, "melberel", statusPath);
         }
         else
         {
-            var uploadAliyunBuilder = new UploadAliyunBuilder();
-            uploadAliyunBuilder.UploadSingle(folderPath, cloudPath, "4d-tjw", statusPath, false);
+            new UploadAliyunBuilder().UploadSingle(folderPath, cloudPath, "4d-tjw", statusPath, false);
         }
        
     }
