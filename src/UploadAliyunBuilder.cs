@@ -32,12 +32,12 @@ public class UploadAliyunBuilder
         string uploadType = args[3];
         // Only '/' is split on, so a path written with backslashes yields the whole path as
         // "folder". A trailing slash leaves an empty last segment, so the segment before it is
-        // used instead. "F:/" with a single segment would index -1 and throw.
-        string[] filePath = folderPath.Split('/');
-        string folder = filePath[filePath.Length-1];
+        // used instead. An empty path leaves one empty segment, so it would index -1 and throw.
+        string[] folders = folderPath.Split('/');
+        string folder = folders[folders.Length-1];
         if (string.IsNullOrEmpty(folder))
         {
-            folder = filePath[filePath.Length - 2];
+            folder = folders[folders.Length - 2];
         }
 
         // uploadType picks the bucket and the mode. "1" uploads jpgs from a folder, "2" uploads
