@@ -116,11 +116,11 @@ public class UploadAliyunBuilder
             client = new OssClient(endpoint, accessKeyId, accessKeySecret);
         }
 
-        DirectoryInfo dict = new DirectoryInfo(folderPath);
+        DirectoryInfo directory = new DirectoryInfo(folderPath);
         FileInfo[] files = null;
-        if (dict.Exists)
+        if (directory.Exists)
         {
-            files = dict.GetFiles();
+            files = directory.GetFiles();
         }
         // A missing folder and an empty folder both end up here as "uploadfail -1". A folder
         // holding only non-matching files passes this check and ends as "done" with nothing
@@ -210,11 +210,11 @@ public class UploadAliyunBuilder
             client = new OssClient(endpoint, accessKeyId, accessKeySecret);
         }
 
-        DirectoryInfo dict = new DirectoryInfo(folderPath);
+        DirectoryInfo directory = new DirectoryInfo(folderPath);
         FileInfo[] files = null;
-        if (dict.Exists)
+        if (directory.Exists)
         {
-            files = dict.GetFiles();
+            files = directory.GetFiles();
         }
         // Same folder check as the jpg overload, and it also gives "uploadfail -1".
         if (files == null || files.Length < 1)

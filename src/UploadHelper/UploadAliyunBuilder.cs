@@ -121,10 +121,10 @@ namespace UploadHelper
             if (client == null)
                 client = new OssClient(endpoint, accessKeyId, accessKeySecret);
             //读取目录
-            DirectoryInfo direction = new DirectoryInfo(folderPath); 
+            DirectoryInfo directory = new DirectoryInfo(folderPath); 
             FileInfo[] files = null;
-            if (direction.Exists)
-                files = direction.GetFiles();
+            if (directory.Exists)
+                files = directory.GetFiles();
             
             if(files == null || files.Length < 1)
             {
@@ -212,10 +212,10 @@ namespace UploadHelper
             if (client == null)
                 client = new OssClient(endpoint, accessKeyId, accessKeySecret);
             //读取目录
-            DirectoryInfo direction = new DirectoryInfo(folderPath); 
+            DirectoryInfo directory = new DirectoryInfo(folderPath); 
             FileInfo[] files = null;
-            if (direction.Exists)
-                files = direction.GetFiles();
+            if (directory.Exists)
+                files = directory.GetFiles();
             
             if(files == null || files.Length < 1)
             {
