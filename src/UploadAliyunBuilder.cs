@@ -142,23 +142,23 @@ public class UploadAliyunBuilder
                 // and skips every other file without a status entry.
                 if (files[i].FullName.EndsWith("jpg"))
                 {
-                    string tCloudPath = cloudpath;
+                    string realCloudPath = cloudpath;
                     if (files[i].FullName.Contains("start"))
                     {
                         // The swap only hits "/1k/" or "/2k/" with slashes on both sides, so a
                         // cloudpath that ends in "1k/" with no leading slash is left unchanged.
                         // "start" is matched anywhere in the full path, folder names included.
-                        tCloudPath = cloudpath.Replace("/1k/",  "/startJPG/").Replace("/2k/", "/startJPG/");
+                        realCloudPath = cloudpath.Replace("/1k/",  "/startJPG/").Replace("/2k/", "/startJPG/");
                     }
-                    PutObjectResult putAPI;
+                    PutObjectResult result;
                     using (var fs = File.OpenRead(files[i].FullName))
                     {
-                        var putObjectRequest = new PutObjectRequest(uploadBucket, tCloudPath+files[i].Name, fs);
-                        putAPI = client.PutObject(putObjectRequest);
+                        var putObjectRequest = new PutObjectRequest(uploadBucket, realCloudPath+files[i].Name, fs);
+                        result = client.PutObject(putObjectRequest);
                     }
                     // Any result outside 200/201/202 stops the loop at once. Files already
                     // uploaded stay in the bucket.
-                    if (putAPI.HttpStatusCode == HttpStatusCode.Created || putAPI.HttpStatusCode == HttpStatusCode.OK || putAPI.HttpStatusCode == HttpStatusCode.Accepted)
+                    if (result.HttpStatusCode == HttpStatusCode.Created || result.HttpStatusCode == HttpStatusCode.OK || result.HttpStatusCode == HttpStatusCode.Accepted)
                     {
                         Console.WriteLine("阿里云上传:" + files[i].Name + "成功");
                         continue;
@@ -230,7 +230,7 @@ public class UploadAliyunBuilder
         {
             for (int i = 0; i < files.Length; i++)
             {
-                PutObjectResult putAPI;
+                PutObjectResult result;
                 // Takes everything from the last '.' of the full path, dot included, e.g.
                 // "C:/m/a_Diffuse.jpg" gives ".jpg". A file with no dot makes LastIndexOf return
                 // -1 and Substring throw, which the catch below turns into "uploadfail -3".
@@ -244,9 +244,9 @@ public class UploadAliyunBuilder
                    using (var fs = File.OpenRead(files[i].FullName))
                    {
                        var putObjectRequest = new PutObjectRequest(uploadBucket, cloudpath + fileName + "/" + fileName + "_preview" + fileType, fs);
-                       putAPI = client.PutObject(putObjectRequest);
+                       result = client.PutObject(putObjectRequest);
                    }
-                   if (putAPI.HttpStatusCode == HttpStatusCode.Created || putAPI.HttpStatusCode == HttpStatusCode.OK || putAPI.HttpStatusCode == HttpStatusCode.Accepted)
+                   if (result.HttpStatusCode == HttpStatusCode.Created || result.HttpStatusCode == HttpStatusCode.OK || result.HttpStatusCode == HttpStatusCode.Accepted)
                    {
                        Console.WriteLine("阿里云上传:" + files[i].Name + "成功");
                        continue;
@@ -271,9 +271,9 @@ public class UploadAliyunBuilder
                         // and "a/b/m1/m1.fbx". Two fbx files in one folder write to the same key,
                         // and the later one wins.
                         var putObjectRequest = new PutObjectRequest(uploadBucket, cloudpath + fileName + "/" + fileName + fileType, fs);
-                        putAPI = client.PutObject(putObjectRequest);
+                        result = client.PutObject(putObjectRequest);
                     }
-                    if (putAPI.HttpStatusCode == HttpStatusCode.Created || putAPI.HttpStatusCode == HttpStatusCode.OK || putAPI.HttpStatusCode == HttpStatusCode.Accepted)
+                    if (result.HttpStatusCode == HttpStatusCode.Created || result.HttpStatusCode == HttpStatusCode.OK || result.HttpStatusCode == HttpStatusCode.Accepted)
                     {
                         Console.WriteLine("阿里云上传:" + files[i].Name + "成功");
                     
@@ -378,13 +378,13 @@ public class UploadAliyunBuilder
             tryTimes += 1;
             try
             {
-                PutObjectResult putAPI;
+                PutObjectResult result;
                 using (var fs = File.OpenRead(filePath))
                 {
                     var putObjectRequest = new PutObjectRequest(uploadBucket, cloudpath, fs);
-                    putAPI = client.PutObject(putObjectRequest);
+                    result = client.PutObject(putObjectRequest);
                 }
-                if (putAPI.HttpStatusCode == HttpStatusCode.Created || putAPI.HttpStatusCode == HttpStatusCode.OK || putAPI.HttpStatusCode == HttpStatusCode.Accepted)
+                if (result.HttpStatusCode == HttpStatusCode.Created || result.HttpStatusCode == HttpStatusCode.OK || result.HttpStatusCode == HttpStatusCode.Accepted)
                 {
                     Console.WriteLine("阿里云上传: 成功");
                     uploadSuccess = true;
